@@ -1,0 +1,9 @@
+// The effect pool.
+public static class Effects
+{
+    public class Effect
+    {
+    }
+
+    public static Effect[] g_effects = new Effect[4];
+}
