@@ -1068,6 +1068,7 @@ public static class SimState
                 writer.Write(roots.Mechs.Count);
                 writer.Write(roots.Nodes.Count);
                 writer.Write(roots.Shapes.Count);
+                writer.Write(roots.Motions.Count);
                 writer.Write(Shots.g_shots.Length);
                 // Which shot slots were occupied, so a reader can claim the
                 // same ones before the walk runs.
@@ -1076,6 +1077,12 @@ public static class SimState
                     // Shot kinds, or -1 for an empty slot, are written ahead of the walk so that
                     // Read can call MatchSlots before numbering.
                     writer.Write(shot != null ? shot.Type : -1);
+                }
+                // Which effect slots were occupied, for the same reason.
+                writer.Write(global::Effects.g_effects.Length);
+                foreach (global::Effects.Effect effect in global::Effects.g_effects)
+                {
+                    writer.Write(effect != null);
                 }
                 // Numbering happens after the header and before the groups, the same order Read
                 // uses.
@@ -1128,12 +1135,15 @@ public static class SimState
                 int mechCount = reader.ReadInt32();
                 int nodeCount = reader.ReadInt32();
                 int shapeCount = reader.ReadInt32();
-                // Only root counts are compared here. Shot slots are reconciled by MatchSlots
-                // instead.
-                if (mechCount != roots.Mechs.Count || nodeCount != roots.Nodes.Count || shapeCount != roots.Shapes.Count)
+                int motionCount = reader.ReadInt32();
+                // Only root counts are compared here. Shot and effect slots are reconciled by
+                // MatchSlots instead.
+                if (mechCount != roots.Mechs.Count || nodeCount != roots.Nodes.Count || shapeCount != roots.Shapes.Count
+                    || motionCount != roots.Motions.Count)
                 {
                     p_problem = "roots differ: mechs " + mechCount + "/" + roots.Mechs.Count + ", nodes " + nodeCount
-                        + "/" + roots.Nodes.Count + ", shapes " + shapeCount + "/" + roots.Shapes.Count;
+                        + "/" + roots.Nodes.Count + ", shapes " + shapeCount + "/" + roots.Shapes.Count
+                        + ", motions " + motionCount + "/" + roots.Motions.Count;
                     return false;
                 }
                 int shotSlots = reader.ReadInt32();
@@ -1143,6 +1153,12 @@ public static class SimState
                     kinds[slot] = reader.ReadInt32();
                 }
                 Shots.MatchSlots(kinds);
+                bool[] effects = new bool[reader.ReadInt32()];
+                for (int slot = 0; slot < effects.Length; slot++)
+                {
+                    effects[slot] = reader.ReadBoolean();
+                }
+                global::Effects.MatchSlots(effects);
                 Walker w = new Walker { Mode = Mode.Read, R = reader };
                 Number(w, roots);
                 try

@@ -101,6 +101,7 @@ public class SimStateTests
         SimRandom.Indexes[0] = 8;
         Shots.g_shots[0] = null;
         Shots.g_shots[2] = new Shot { Type = 5 };
+        Effects.g_effects[0] = null;
         node.Position = new Vector3(9f, 9f, 9f);
         ShapeCollision.RestoreColliders(new List<CollisionShape>());
 
@@ -117,6 +118,7 @@ public class SimStateTests
         Assert.Equal(1, Shots.g_shots[0].Type);
         Assert.True(Shots.g_shots[1].Cosmetic);
         Assert.Null(Shots.g_shots[2]);
+        Assert.NotNull(Effects.g_effects[0]);
     }
 
     [Fact]
