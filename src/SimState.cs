@@ -747,7 +747,7 @@ public static class SimState
                 p_w.Register(Shots.g_shots[index]);
             }
         }
-        foreach (global::Effects.Effect effect in global::Effects.g_effects)
+        foreach (Effects.Effect effect in Effects.g_effects)
         {
             p_w.Register(effect);
         }
@@ -770,7 +770,7 @@ public static class SimState
     static bool IsRegisteredType(Type p_type)
     {
         return p_type == typeof(MechPilot) || p_type == typeof(SceneModel) || p_type == typeof(SceneModel.Player)
-            || p_type == typeof(Shot) || p_type == typeof(global::Effects.Effect)
+            || p_type == typeof(Shot) || p_type == typeof(Effects.Effect)
             || p_type == typeof(SimNode) || p_type == typeof(MotionPlayer)
             || p_type == typeof(CollisionShape);
     }
@@ -859,13 +859,13 @@ public static class SimState
                 }
                 break;
             case 5:
-                for (int index = 0; index < global::Effects.g_effects.Length; index++)
+                for (int index = 0; index < Effects.g_effects.Length; index++)
                 {
-                    global::Effects.Effect effect = global::Effects.g_effects[index];
+                    Effects.Effect effect = Effects.g_effects[index];
                     p_w.Bool(effect != null);
                     if (effect != null)
                     {
-                        Contents(p_w, effect, typeof(global::Effects.Effect), "Effect" + index);
+                        Contents(p_w, effect, typeof(Effects.Effect), "Effect" + index);
                     }
                 }
                 break;
@@ -1011,13 +1011,13 @@ public static class SimState
                 }
                 break;
             case 5:
-                for (int index = 0; index < global::Effects.g_effects.Length; index++)
+                for (int index = 0; index < Effects.g_effects.Length; index++)
                 {
-                    if (global::Effects.g_effects[index] == null)
+                    if (Effects.g_effects[index] == null)
                     {
                         continue;
                     }
-                    Sample("effect " + index, () => Contents(w, global::Effects.g_effects[index], typeof(global::Effects.Effect), ""));
+                    Sample("effect " + index, () => Contents(w, Effects.g_effects[index], typeof(Effects.Effect), ""));
                 }
                 break;
             case 8:
@@ -1038,7 +1038,7 @@ public static class SimState
     // For diagnostics: the hash of one labelled root in a group.
     public static string Describe(int p_group, string p_label)
     {
-        System.Text.StringBuilder text = new System.Text.StringBuilder();
+        StringBuilder text = new StringBuilder();
         foreach ((string, ulong) sample in RootHashes(p_group))
         {
             if (sample.Item1 == p_label)
@@ -1079,8 +1079,8 @@ public static class SimState
                     writer.Write(shot != null ? shot.Type : -1);
                 }
                 // Which effect slots were occupied, for the same reason.
-                writer.Write(global::Effects.g_effects.Length);
-                foreach (global::Effects.Effect effect in global::Effects.g_effects)
+                writer.Write(Effects.g_effects.Length);
+                foreach (Effects.Effect effect in Effects.g_effects)
                 {
                     writer.Write(effect != null);
                 }
@@ -1158,7 +1158,7 @@ public static class SimState
                 {
                     effects[slot] = reader.ReadBoolean();
                 }
-                global::Effects.MatchSlots(effects);
+                Effects.MatchSlots(effects);
                 Walker w = new Walker { Mode = Mode.Read, R = reader };
                 Number(w, roots);
                 try
